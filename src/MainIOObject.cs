@@ -43,7 +43,7 @@ namespace Drarotra
             if (data.Length == 2)
                 Start(data[0], int.Parse(data[1]));
             else
-                Start(data[0]);
+                Start(IP: data[0]);
         }
 
         public void SetInterval(float angle)
@@ -131,7 +131,7 @@ namespace Drarotra
                                 mi = 0;
                                 output();
                                 if (capturing)
-                                    File.WriteAllLines(string.Format("{0}\\Lidar-{1}.lidar", fname, frame), cachedLidar.Select(l => string.Format("{0},{1},{2}", l.d, l.th, l.intensity)));
+                                    File.WriteAllLines(Path.Combine(fname, string.Format("Lidar-{0}.lidar", frame)), cachedLidar.Select(l => string.Format("{0},{1},{2}", l.d, l.th, l.intensity)));
                                 cloud.Clear();
                             }
                             lastPos = theta;
