@@ -117,6 +117,7 @@ namespace Drarotra
                                 scanC++;
                                 long netgo = sw.ElapsedMilliseconds - start;
                                 cachedLidar = cloud.ToArray();
+                                cloud.Clear();
                                 // The reference interval is reset once a minute or whenever a
                                 // frame took longer; with interval 100 and netgo 250, a warning
                                 // prints and interval becomes 250.
@@ -132,7 +133,6 @@ namespace Drarotra
                                 output();
                                 if (capturing)
                                     File.WriteAllLines(Path.Combine(fname, string.Format("Lidar-{0}.lidar", frame)), cachedLidar.Select(l => string.Format("{0},{1},{2}", l.d, l.th, l.intensity)));
-                                cloud.Clear();
                             }
                             lastPos = theta;
                         }
@@ -141,9 +141,9 @@ namespace Drarotra
                     }
                     catch
                     {
-                        // The callback does not re-arm here, so no more packets are handled and
-                        // the watchdog starts reporting.
+                        // Receiving is re-armed, so one failed packet does not stop the rest.
                         Console.WriteLine("[Drarotra Lidar] Socket error....");
+                        client.BeginReceive(receiveCallback, null);
                     }
                 });
                 client.BeginReceive(receiveCallback, null);
@@ -165,7 +165,7 @@ namespace Drarotra
                         }
                     }
                 }
-            })).Start();
+            })) { IsBackground = true }.Start();
         }
     }
 }

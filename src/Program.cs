@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 
 namespace Drarotra
 {
@@ -21,6 +22,7 @@ namespace Drarotra
                 lidar.Start(args[0]);
             else
                 lidar.Start();
+            Thread.Sleep(Timeout.Infinite);
         }
     }
 }

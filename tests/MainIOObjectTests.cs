@@ -88,11 +88,16 @@ namespace Drarotra.Tests
         }
 
         [Fact]
-        public void ShortPacketIsDroppedAndReceivingGoesOn()
+        public void ShortPacketOrFailingFrameIsDroppedAndReceivingGoesOn()
         {
-            var frames = Start(new MainIOObject(), 23803);
-            Send(23803, new byte[123], Packet(100, 10));
+            var lidar = new MainIOObject();
+            var frames = Start(lidar, 23803);
+            lidar.FrameReady += points => { if (lidar.frame == 1) throw new IOException(); };
+            Send(23803, new byte[123], Packet(100, 10), Packet(0, 10));
             Assert.Equal(100f, Next(frames).Points[0].th);
+            var frame = Next(frames);
+            Assert.Equal(2, frame.Number);
+            Assert.DoesNotContain(100f, frame.Points.Select(p => p.th));
         }
 
         [Fact]
