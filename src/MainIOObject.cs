@@ -56,17 +56,17 @@ namespace Drarotra
             // Starting this high means the first decoded block counts as a wrap and emits a frame
             // at once.
             double lastPos = 999999;
-            float mi = 9999;
+            float frameMaxIntensity = 9999;
             Stopwatch sw = new Stopwatch(); sw.Start();
 
-            DateTime pdate = DateTime.Now;
+            DateTime lastIntervalReset = DateTime.Now;
 
             var localAddr = IPAddress.Parse(IP);
             new Thread(new ThreadStart(delegate
             {
                 UdpClient client = new UdpClient(remotePort);
                 List<LidarPoint2D> cloud = new List<LidarPoint2D>();
-                long start = sw.ElapsedMilliseconds; mi = 0;
+                long start = sw.ElapsedMilliseconds; frameMaxIntensity = 0;
 
                 DateTime lastRecv = DateTime.MinValue;
                 AsyncCallback receiveCallback = null;
@@ -92,7 +92,7 @@ namespace Drarotra
                             // doubled, so bytes 0x10,0x00 give 32.
                             float dist = (UInt16)((UInt16)(receivebytes[i * 10 + 4]) | (UInt16)(receivebytes[i * 10 + 5] << 8)) * 2;
                             float intensity = (float)receivebytes[i * 10 + 6];
-                            if (intensity > mi) mi = intensity;
+                            if (intensity > frameMaxIntensity) frameMaxIntensity = intensity;
                             // The angle is stored in hundredths of a degree, so bytes 0x10,0x27
                             // (10000) give 100.0.
                             float theta = (UInt16)((UInt16)(receivebytes[i * 10 + 2]) | (UInt16)(receivebytes[i * 10 + 3] << 8)) / 100f;
@@ -102,7 +102,7 @@ namespace Drarotra
 
                             dist = (UInt16)((UInt16)(receivebytes[i * 10 + 7]) | (UInt16)(receivebytes[i * 10 + 8] << 8)) * 2;
                             intensity = (float)receivebytes[i * 10 + 9];
-                            if (intensity > mi) mi = intensity;
+                            if (intensity > frameMaxIntensity) frameMaxIntensity = intensity;
                             // The second reading has no angle of its own, so it is placed one
                             // AngleInterval after the first.
                             theta += AngleInterval;
@@ -115,21 +115,21 @@ namespace Drarotra
                             {
                                 frame++;
                                 scanC++;
-                                long netgo = sw.ElapsedMilliseconds - start;
+                                long frameTime = sw.ElapsedMilliseconds - start;
                                 cachedLidar = cloud.ToArray();
                                 cloud.Clear();
                                 // The reference interval is reset once a minute or whenever a
-                                // frame took longer; with interval 100 and netgo 250, a warning
+                                // frame took longer; with interval 100 and frameTime 250, a warning
                                 // prints and interval becomes 250.
-                                if (pdate.AddMinutes(1) < DateTime.Now || netgo > interval)
+                                if (lastIntervalReset.AddMinutes(1) < DateTime.Now || frameTime > interval)
                                 {
-                                    if (netgo > interval * 2) Console.WriteLine(string.Format("{0} get lidar frame lagged 2x time, interval:{1}ms", DateTime.Now, netgo));
-                                    pdate = DateTime.Now;
-                                    interval = netgo;
+                                    if (frameTime > interval * 2) Console.WriteLine(string.Format("{0} get lidar frame lagged 2x time, interval:{1}ms", DateTime.Now, frameTime));
+                                    lastIntervalReset = DateTime.Now;
+                                    interval = frameTime;
                                 }
                                 start = sw.ElapsedMilliseconds;
-                                maxIntensity = mi;
-                                mi = 0;
+                                maxIntensity = frameMaxIntensity;
+                                frameMaxIntensity = 0;
                                 output();
                                 if (capturing)
                                     File.WriteAllLines(Path.Combine(fname, string.Format("Lidar-{0}.lidar", frame)), cachedLidar.Select(l => string.Format("{0},{1},{2}", l.d, l.th, l.intensity)));
