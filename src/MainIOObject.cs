@@ -90,18 +90,18 @@ namespace Drarotra
                         {
                             // Each block is 10 bytes starting at offset 2; the raw distance is
                             // doubled, so bytes 0x10,0x00 give 32.
-                            float dist = (UInt16)((UInt16)(receivebytes[i * 10 + 4]) | (UInt16)(receivebytes[i * 10 + 5] << 8)) * 2;
-                            float intensity = (float)receivebytes[i * 10 + 6];
+                            float dist = (receivebytes[i * 10 + 4] | receivebytes[i * 10 + 5] << 8) * 2;
+                            float intensity = receivebytes[i * 10 + 6];
                             if (intensity > frameMaxIntensity) frameMaxIntensity = intensity;
                             // The angle is stored in hundredths of a degree, so bytes 0x10,0x27
                             // (10000) give 100.0.
-                            float theta = (UInt16)((UInt16)(receivebytes[i * 10 + 2]) | (UInt16)(receivebytes[i * 10 + 3] << 8)) / 100f;
+                            float theta = (receivebytes[i * 10 + 2] | receivebytes[i * 10 + 3] << 8) / 100f;
 
                             if (theta >= angleStart && theta <= angleEnd)
                                 cloud.Add(new LidarPoint2D { th = (mirror ? -theta : theta) + angleBias, d = dist, intensity = intensity / ReflexRange });
 
-                            dist = (UInt16)((UInt16)(receivebytes[i * 10 + 7]) | (UInt16)(receivebytes[i * 10 + 8] << 8)) * 2;
-                            intensity = (float)receivebytes[i * 10 + 9];
+                            dist = (receivebytes[i * 10 + 7] | receivebytes[i * 10 + 8] << 8) * 2;
+                            intensity = receivebytes[i * 10 + 9];
                             if (intensity > frameMaxIntensity) frameMaxIntensity = intensity;
                             // The second reading has no angle of its own, so it is placed one
                             // AngleInterval after the first.
